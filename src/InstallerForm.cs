@@ -14,6 +14,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
+[assembly: InternalsVisibleTo("Torrirex.WebSetup.Tests")]
+
 namespace Torrirex.WebSetup
 {
     internal sealed class InstallerForm : Form
