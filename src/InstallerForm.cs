@@ -24,7 +24,8 @@ namespace Torrirex.WebSetup
         private const string AllowedHost = "update.example";
         private const string ExpectedKeyId =
             "rsa-sha256:a16bbe01bdac34aaec3b8d8d9dfc2a04e7111900a7f09e63cffaad28203373f7";
-        private const string PublicKeyXmlBase64 = "";
+        private const string PublicKeyXmlBase64 =
+            "PFJTQUtleVZhbHVlPjxNb2R1bHVzPmpTZkpQVEcrdnAzd1gzbGpRUkJsT2NHaVNPUVd2UEV4dXJxMGZ2M3IyVG0zdXVaQTJ1ZHR0SlYwdWEzN25TQWlzUmpJWjMvOVpxYytrdDBkWU9wc0tyYmYzRlpuWWJ0WHpVbXIrNC9mTGIwMXZSREdYNnhEMFQvcGplZDhWd0NhY05KWERlcFladUpldmltNEY4a2gvSlJKdjhaTGl2aWIzRHBibngrM1BUczYvT0RWLzZZb3IyaEZHeEhIdlhDWlpiM013TVJSSUttQi90TVlzdHlBVlROcGEyZmJIL3QxSHhXMncvczBLUzgwa2VxQXBiazFSd1ZhMUFlbXJScUI3c2lOdGRyL1VKVnZqbXJza0VnN2hzY2N0blB1OGVDaWZxNUNzbGFNVjZqTUk2R2duODBTb0kzTTlTelkrWUdPWXVLRnJUeEhOdDN4WWFwbE16ODRldz09PC9Nb2R1bHVzPjxFeHBvbmVudD5BUUFCPC9FeHBvbmVudD48L1JTQUtleVZhbHVlPg==";
         private const int MaxManifestBytes = 64 * 1024;
         private const int MaxSignatureBytes = 16 * 1024;
         private const long MinPackageBytes = 1024L * 1024L;

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Net.Http;
+using System.Security.Cryptography;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -25,6 +27,31 @@ namespace Torrirex.WebSetup.Tests
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
             return folder;
+        }
+
+        // Points LocalApplicationData (XDG_DATA_HOME under Mono) at a new folder, for the form and what it starts.
+        internal static string UseNewDataFolder()
+        {
+            string folder = NewFolder();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            return folder;
+        }
+
+        // Reads a file of the running stand-in update server (stubs/start).
+        internal static byte[] Fetch(string name)
+        {
+            using (var client = new HttpClient())
+            {
+                return client.GetByteArrayAsync("https://update.example/win/web/" + name).Result;
+            }
+        }
+
+        internal static string Sha256Hex(byte[] bytes)
+        {
+            using (SHA256 sha = SHA256.Create())
+            {
+                return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
+            }
         }
 
         // Runs the form as Program does, in English; onShown runs after the form's own Shown handler.
@@ -93,6 +120,36 @@ namespace Torrirex.WebSetup.Tests
             {
                 Assert.Equal("Instalar Torrirex", form.Text);
             }
+        }
+
+        [Fact]
+        public void InstallsTheLatestReleaseThenSaysItIsInstalled()
+        {
+            string data = UseNewDataFolder();
+            ReleaseManifest manifest = InstallerForm.DeserializeManifest(Fetch("latest.json"));
+
+            Assert.Equal("Installer verified", Run(null));
+            string installer = Path.Combine(data, "Torrirex", "InstallerCache", manifest.Version,
+                "Torrirex-" + manifest.Version + ".exe");
+            Assert.Equal(manifest.PackageSha256, Sha256Hex(File.ReadAllBytes(installer)), true);
+
+            string root = Path.Combine(data, "torrirexprivacybrowser");
+            var watch = Stopwatch.StartNew();
+            while (InstallerForm.FindInstalledApplicationAtRoot(root, manifest.Version) == null &&
+                watch.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                Thread.Sleep(200);
+            }
+            Assert.Equal("Torrirex is already installed", Run(null));
+        }
+
+        [Fact]
+        public void CancelStopsTheInstallationAndLeavesNoPartialFile()
+        {
+            string data = UseNewDataFolder();
+            Assert.Equal("Installation canceled",
+                Run(form => Field<Button>(form, "cancelButton").PerformClick()));
+            Assert.Empty(Directory.GetFiles(data, "*.partial", SearchOption.AllDirectories));
         }
     }
 }

@@ -53,6 +53,18 @@ namespace Torrirex.WebSetup.Tests
         }
 
         [Fact]
+        public void SignatureOfTheServedManifestHoldsForItsExactBytes()
+        {
+            byte[] manifest = InstallerFormTests.Fetch("latest.json");
+            string signature = Encoding.ASCII.GetString(InstallerFormTests.Fetch("latest.json.sig")).Trim();
+            InstallerForm.VerifyManifestSignature(manifest, signature);
+
+            manifest[manifest.Length / 2] ^= 1;
+            Assert.Throws<CryptographicException>(() => InstallerForm.VerifyManifestSignature(manifest, signature));
+            Assert.Throws<CryptographicException>(() => InstallerForm.VerifyManifestSignature(manifest, "not base64!"));
+        }
+
+        [Fact]
         public void InstalledBrowserIsFoundOnlyWhenWholeAndOfTheSameVersion()
         {
             string exe = typeof(InstallerForm).Assembly.Location;
@@ -79,11 +91,7 @@ namespace Torrirex.WebSetup.Tests
             new Random(1).NextBytes(bytes);
             string path = Path.Combine(InstallerFormTests.NewFolder(), "Torrirex-1.4.2.exe");
             File.WriteAllBytes(path, bytes);
-            string hash;
-            using (SHA256 sha = SHA256.Create())
-            {
-                hash = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
-            }
+            string hash = InstallerFormTests.Sha256Hex(bytes);
 
             Assert.True(await InstallerForm.VerifyPackageFileAsync(path,
                 new ReleaseManifest { PackageSize = 4096, PackageSha256 = hash }, CancellationToken.None));
