@@ -211,8 +211,8 @@ namespace Torrirex.WebSetup
                 ReleaseManifest manifest = DeserializeManifest(manifestBytes);
                 ValidateManifest(manifest);
 
-                string existingInstaller = FindInstalledApplication(manifest.Version);
-                if (!string.IsNullOrEmpty(existingInstaller))
+                string installedApplication = FindInstalledApplication(manifest.Version);
+                if (!string.IsNullOrEmpty(installedApplication))
                 {
                     completed = true;
                     SetStatus(Localization.Text("Torrirex ya está instalado", "Torrirex is already installed"),
