@@ -28,7 +28,7 @@ byte[] manifest = JsonSerializer.SerializeToUtf8Bytes(new
     version,
     packageUrl = "https://update.example" + packagePath,
     packageSha256 = Convert.ToHexString(SHA256.HashData(package)).ToLowerInvariant(),
-    packageSize = (long)package.Length
+    packageSize = package.Length
 });
 
 string signature;
